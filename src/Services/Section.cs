@@ -1,0 +1,11 @@
+namespace NorviLia.Services;
+
+/// <summary>
+/// Catalog area opened in the Section phase; one value per content type.
+/// </summary>
+public enum Section
+{
+    Live,
+    Movies,
+    Series,
+}
