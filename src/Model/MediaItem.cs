@@ -2,8 +2,6 @@ using System.Globalization;
 
 namespace NorviLia.Model
 {
-    public enum MediaKind { Live, Movie, Series }
-
     public sealed class MediaItem
     {
         public MediaKind Kind { get; init; }

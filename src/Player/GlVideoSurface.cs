@@ -266,5 +266,7 @@ namespace NorviLia.Player
             _texW = _texH = 0;
             _glOk = false;
         }
+
+        protected override void OnOpenGlRender(GlInterface gl, int fb) { } // TEMP
     }
 }

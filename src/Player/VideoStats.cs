@@ -43,12 +43,4 @@ namespace NorviLia.Player
         public override string ToString() =>
             $"{Renderer}  {Width}x{Height}  decode {DecodeFps:0.0} fps  render {RenderFps:0.0} fps  dropped {Dropped}";
     }
-
-    // Implemented by both surfaces so the shell doesn't care which is in use.
-    public interface IVideoSurface
-    {
-        bool HasFrame { get; }
-        VideoStats Stats { get; }
-        event Action? FrameArrived;
-    }
 }

@@ -59,7 +59,7 @@ public static class AlletoApi
     public static async Task<DeviceStatus> GetDeviceStatusAsync()
     {
         var s = new DeviceStatus();
-        var j = await GetJsonAsync($"https://portal.example/api/playlist_information/{DeviceId}/windows");
+        var j = await GetJsonAsync($"{Endpoints.ApiBase}/playlist_information/{DeviceId}/{Endpoints.Platform}");
         if (j is not { ValueKind: JsonValueKind.Object } root) return s;
 
         s.Registered = root.TryGetProperty("mac_registered", out var reg) && reg.ValueKind == JsonValueKind.True;
@@ -120,7 +120,7 @@ public static class AlletoApi
     public static async Task<List<Theme>> GetThemesAsync()
     {
         var list = new List<Theme>();
-        var j = await GetJsonAsync($"https://portal.example/api/get_app_setting/{DeviceId}/windows");
+        var j = await GetJsonAsync($"{Endpoints.ApiBase}/get_app_setting/{DeviceId}/{Endpoints.Platform}");
         if (j is not { ValueKind: JsonValueKind.Object } root
             || !root.TryGetProperty("themes", out var themes) || themes.ValueKind != JsonValueKind.Array) return list;
         foreach (var t in themes.EnumerateArray())
@@ -171,6 +171,7 @@ public static class AlletoApi
                 CategoryId = Str(r, "category_id"),
                 ContainerExt = string.IsNullOrEmpty(ext) ? "mp4" : ext,
                 Icon = Str(r, "stream_icon"),
+                Num = Int(Str(r, "num"), 0),
                 Added = Str(r, "added"),
                 Rating5 = Dbl(Str(r, "rating_5based")),
             };
@@ -189,6 +190,7 @@ public static class AlletoApi
             CategoryId = Str(r, "category_id"),
             ContainerExt = "mp4",
             Icon = Str(r, "cover"),
+            Num = Int(Str(r, "num"), 0),
             SeriesId = Str(r, "series_id"),
             Plot = Str(r, "plot"),
             Cast = Str(r, "cast"),

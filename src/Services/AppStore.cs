@@ -434,7 +434,7 @@ public sealed class AppStore : ObservableObject
     }
 
     // Browser companion — attach a playlist to this MAC.
-    public void OpenActivate() => OpenUrl("https://alleto.example/activate?mac=" + Uri.EscapeDataString(Mac));
+    public void OpenActivate() => OpenUrl(Endpoints.ActivateUrl + "?mac=" + Uri.EscapeDataString(Mac));
 
     public static void OpenUrl(string url)
     {
@@ -657,7 +657,7 @@ public sealed class AppStore : ObservableObject
         Phase = Phase.Check;
     }
 
-    public Task ConnectDemoAsync() => ConnectAsync(Playlist.Manual("https://alleto.example/demo", "demo", "demo"));
+    public Task ConnectDemoAsync() => ConnectAsync(Playlist.Manual(Endpoints.DemoHost, Endpoints.DemoUser, Endpoints.DemoPass));
 
     public Task ConnectManualAsync(string host, string user, string pass) =>
         ConnectAsync(Playlist.Manual(host.Trim(), user.Trim(), pass));

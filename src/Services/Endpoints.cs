@@ -5,11 +5,15 @@ namespace NorviLia.Services;
 /// </summary>
 public static class Endpoints
 {
-    public const string ApiBase = "https://media-service.example/api";
-    public const string DemoHost = "https://media-service.example/demo";
+    /// <summary>
+    /// The service root; the environment variable ALLETO_SERVICE points it elsewhere.
+    /// </summary>
+    public static readonly string Root = (System.Environment.GetEnvironmentVariable("ALLETO_SERVICE") ?? "https://media-service.example").TrimEnd('/');
+    public static readonly string ApiBase = Root + "/api";
+    public static readonly string DemoHost = Root + "/demo";
     public const string DemoUser = "demo";
     public const string DemoPass = "demo";
-    public const string ActivateUrl = "https://media-service.example/activate";
+    public static readonly string ActivateUrl = Root + "/activate";
     /// <summary>
     /// Platform name reported to the service alongside requests.
     /// </summary>

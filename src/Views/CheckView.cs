@@ -52,6 +52,8 @@ public partial class CheckView : UserControl
     private void OnPay(object? s, RoutedEventArgs e) => Store.OpenActivate();
     private async void OnAgain(object? s, RoutedEventArgs e) { Spinner.IsVisible = true; await Store.StartAsync(); Refresh(); }
 
+    private async void OnDemo(object? s, RoutedEventArgs e) => await Store.ConnectDemoAsync();
+
     private void OnToggleManual(object? s, RoutedEventArgs e)
     {
         Manual.IsVisible = !Manual.IsVisible;

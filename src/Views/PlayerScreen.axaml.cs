@@ -15,7 +15,7 @@ using Projektanker.Icons.Avalonia;
 /// Full-screen player view with transport controls, track pickers and an
 /// episode strip for the active series.
 /// </summary>
-public partial class PlayerScreen : UserControl
+public partial class PlayerScreen : UserControl, IKeyForwardTarget
 {
     private readonly PlayerController _c = new();
     private Uri? _url;
@@ -581,6 +581,19 @@ public partial class PlayerScreen : UserControl
     private double CatchupElapsed => _catchupBaseSec + _c.TimeSec;
 
     public void TogglePlay() => _c.TogglePlay();
+
+    public void ForwardKey(KeyEventArgs e)
+    {
+        switch (e.Key)
+        {
+            case Key.Space: TogglePlay(); break;
+            case Key.M: ToggleMute(); break;
+            case Key.Left: Skip(-1); break;
+            case Key.Right: Skip(1); break;
+            default: return;
+        }
+        e.Handled = true;
+    }
 
     public void ToggleMute() => _c.ToggleMute();
 

@@ -12,11 +12,6 @@ namespace NorviLia.Views;
 
 public partial class SectionView : UserControl
 {
-    /// <summary>
-    /// Channel info is shown only while live video is full screen.
-    /// </summary>
-    private void OnLivePointerMoved(object? s, PointerEventArgs e) { if (_liveFull) ShowChannelInfo(); }
-
     private void OnAttached(object? s, VisualTreeAttachmentEventArgs e) => RefreshAll();
 
     /// <summary>

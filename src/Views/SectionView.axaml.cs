@@ -15,11 +15,9 @@ namespace NorviLia.Views;
 /// <summary>
 /// One screen per nav section, all driven by the shared <see cref="Store"/>.
 /// </summary>
-public partial class SectionView : UserControl
+public partial class SectionView : UserControl, IKeyForwardTarget
 {
     // ------------------ Live ------------------
-
-    private Uri? _liveUrl;
 
     /// <summary>
     /// Rebuilds the Live channel list from Store.FilteredItems. With force false it only updates
@@ -247,6 +245,19 @@ public partial class SectionView : UserControl
     public void ToggleLivePlay() => _live?.TogglePlay();
     public void ToggleLiveMute() => _live?.ToggleMute();
 
+    public void ForwardKey(Avalonia.Input.KeyEventArgs e)
+    {
+        switch (e.Key)
+        {
+            case Avalonia.Input.Key.Space: ToggleLivePlay(); break;
+            case Avalonia.Input.Key.M: ToggleLiveMute(); break;
+            case Avalonia.Input.Key.Up: StepChannel(-1); break;
+            case Avalonia.Input.Key.Down: StepChannel(1); break;
+            default: return;
+        }
+        e.Handled = true;
+    }
+
     private void RefreshLiveButtons()
     {
         var item = Store.NowPlaying;
@@ -307,13 +318,6 @@ public partial class SectionView : UserControl
 
     private void OnVideoDoubleTap(object? s, Avalonia.Input.TappedEventArgs e)
         => (TopLevel.GetTopLevel(this) as MainWindow)?.ToggleFullscreen(); 
-
-    private void RefreshAll()
-    {
-        RefreshChannels(true);
-        RefreshGrid(true);
-        RefreshLiveButtons();
-    }
 
     private void OnChannelSearchChanged(string text)
     {
@@ -417,10 +421,6 @@ public partial class SectionView : UserControl
     }
 
     // --------------------- Grid ---------------------
-
-    private List<MediaItem> _gridSource = new();
-
-    private int _gridShown;
 
     private void RefreshGrid(bool force = false)
     {

@@ -193,7 +193,7 @@ public partial class SectionView : UserControl
         if (!live) StopLive();
         // Fullscreen applies only to live TV with no detail item open; any other layout leaves
         // fullscreen mode.
-        SetLiveFull(GetTopLevel(this) is Window w && w.WindowState == WindowState.FullScreen
+        SetLiveFull(TopLevel.GetTopLevel(this) is Window w && w.WindowState == WindowState.FullScreen
                     && live && !detail);
     }
 
@@ -255,7 +255,7 @@ public partial class SectionView : UserControl
     private void UpdateChannelInfo(MediaItem ch)
     {
         CiLogoHost.Children.Clear();
-        CiLogoHost.Children.Add(Cards.Artwork(ch.Icon, 64, 64, 10, "mdi-television", rounded: true));
+        CiLogoHost.Children.Add(Cards.Artwork(ch.Icon, 64, 64, 10, "mdi-television", fit: true));
         CiName.Text = ch.Num > 0 ? $"{ch.Num}  {ch.Name}" : ch.Name;
         CiDate.Text = DateTime.Now.ToString("ddd dd.MM.yyyy  HH:mm");
         long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
@@ -345,6 +345,6 @@ public partial class SectionView : UserControl
         // update then moves it to the new category, so a failed or pending load never leaves the
         // list ahead of the store.
         SyncCategorySelection();
-        _ = Store.SelectCategory(cat);
+        Store.SelectCategory(cat);
     }
 }

@@ -1,0 +1,100 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using NorviLia;
+using NorviLia.Model;
+using NorviLia.Services;
+using NorviLia.Views;
+using Xunit;
+
+namespace ALLETO.Tests;
+
+/// <summary>The window as the program joins it: screens by phase, the PIN overlay, settings.</summary>
+public class WindowTests
+{
+    private static AppStore Store => App.Store;
+
+    private static T? Find<T>(Control root) where T : Control => root.GetLogicalDescendants().OfType<T>().FirstOrDefault();
+
+    private static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    private static Button ButtonWithText(Control root, string text) =>
+        root.GetLogicalDescendants().OfType<Button>().First(b => b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == text));
+
+    [AvaloniaFact]
+    public void Window_opens_on_the_check_screen_and_follows_the_phase()
+    {
+        Store.Phase = Phase.Check;
+        var w = new MainWindow();
+        w.Show();
+        Assert.NotNull(Find<CheckView>(w));
+        Store.Phase = Phase.Home;
+        Assert.NotNull(Find<HomeView>(w));
+        Assert.Null(Find<CheckView>(w));
+        Store.Phase = Phase.Section;
+        Assert.NotNull(Find<SectionView>(w));
+        Store.Phase = Phase.Check;
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void Adult_category_opens_only_with_the_right_pin()
+    {
+        var w = new MainWindow();
+        w.Show();
+        Store.Section = Section.Live;
+        var before = Store.SelectedCategory;
+        var adult = new Category("adult-1", "Adult XXX");
+        Store.SelectCategory(adult);
+        Assert.NotNull(Store.PinChallenge);
+        Assert.Same(before, Store.SelectedCategory);
+
+        var box = w.GetLogicalDescendants().OfType<TextBox>().First(t => t.PasswordChar == '•' && t.IsEffectivelyVisible);
+        box.Text = "0000";
+        Click(ButtonWithText(w, "OK"));
+        Assert.NotNull(Store.PinChallenge);
+        Assert.Same(before, Store.SelectedCategory);
+
+        box.Text = Store.ParentalPin;
+        Click(ButtonWithText(w, "OK"));
+        Assert.Null(Store.PinChallenge);
+        Assert.Equal(adult, Store.SelectedCategory);
+
+        Store.SelectCategory(adult);
+        Click(ButtonWithText(w, "Cancel"));
+        Assert.Null(Store.PinChallenge);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void Settings_pin_page_checks_current_length_and_match_then_saves()
+    {
+        Store.ParentalPin = "123456";
+        var w = new SettingsWindow();
+        w.Show();
+        Click(ButtonWithText(w, Store.T("parent_control", "Parental Control")));
+        var boxes = w.GetLogicalDescendants().OfType<TextBox>().ToList();
+        var (current, pin, confirm) = (boxes[0], boxes[1], boxes[2]);
+        var save = ButtonWithText(w, "Save PIN");
+        string Error() => w.GetLogicalDescendants().OfType<TextBlock>().First(t => t.Classes.Contains("caption") && !t.Classes.Contains("dim") && t.IsVisible).Text!;
+
+        current.Text = "999999"; pin.Text = "4321"; confirm.Text = "4321";
+        Click(save);
+        Assert.Equal("Current PIN is wrong.", Error());
+        current.Text = "123456"; pin.Text = "12"; confirm.Text = "12";
+        Click(save);
+        Assert.Equal("PIN must be at least 4 digits.", Error());
+        pin.Text = "4321"; confirm.Text = "4322";
+        Click(save);
+        Assert.Equal("PINs don't match.", Error());
+        confirm.Text = "4321";
+        Click(save);
+        Assert.Equal("4321", Store.ParentalPin);
+        Assert.Equal("4321", Prefs.GetString("alleto.pin"));
+        Store.ParentalPin = "123456";
+        w.Close();
+    }
+}
