@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using Avalonia;
 using Avalonia.OpenGL;
 using Avalonia.OpenGL.Controls;
+using Avalonia.Rendering.Composition;
 using LibVLCSharp.Shared;
 using NorviLia.Services;
 
@@ -69,6 +70,8 @@ namespace NorviLia.Player
         int _uRect, _uTexY, _uTexUV;
         bool _glOk;
         string _rendererName = "";
+        // GL entry points GlInterface does not wrap, looked up in OnOpenGlInit.
+        nint _pixelStorei, _texSubImage2D, _uniform4f, _uniform1i;
 
         const int GL_TEXTURE_2D = 0x0DE1;
         const int GL_TEXTURE0 = 0x84C0;
@@ -88,6 +91,33 @@ namespace NorviLia.Player
         const int GL_TEXTURE_WRAP_T = 0x2803;
         const int GL_COLOR_BUFFER_BIT = 0x4000;
         const int GL_TRIANGLE_STRIP = 5;
+        const int GL_RENDERER = 0x1F01;
+        const int GL_FRAMEBUFFER = 0x8D40;
+        const int GL_VERTEX_SHADER = 0x8B31;
+        const int GL_FRAGMENT_SHADER = 0x8B30;
+
+        // No vertex buffer: the four corners of the strip come from gl_VertexID, and uRect
+        // (left, top, right, bottom in clip space) places them.
+        const string VertexSrc = @"
+uniform vec4 uRect;
+out vec2 vUv;
+void main() {
+    vec2 c = vec2(float(gl_VertexID & 1), float(gl_VertexID >> 1));
+    vUv = c;
+    gl_Position = vec4(mix(uRect.x, uRect.z, c.x), mix(uRect.y, uRect.w, c.y), 0.0, 1.0);
+}";
+
+        // BT.709 limited range to RGB; Y in the R8 plane, interleaved U/V in the RG8 plane.
+        const string FragmentSrc = @"
+uniform sampler2D uTexY;
+uniform sampler2D uTexUV;
+in vec2 vUv;
+out vec4 fragColor;
+void main() {
+    float y = (texture(uTexY, vUv).r - 0.0625) * 1.1644;
+    vec2 uv = texture(uTexUV, vUv).rg - 0.5;
+    fragColor = vec4(y + 1.7927 * uv.y, y - 0.2132 * uv.x - 0.5329 * uv.y, y + 2.1124 * uv.x, 1.0);
+}";
 
         /// <summary>
         /// The delegates are captured once here so the same instances are passed to VLC and stay
@@ -129,6 +159,17 @@ namespace NorviLia.Player
             }
             // Redraws so the last picture is no longer shown.
             RequestNextFrameRendering();
+        }
+
+        // OpenGlControlBase only logs when it gets no context (no GPU interop: headless, or
+        // Avalonia rendering in software on X11), so the same precondition is checked here and
+        // reported through Failed.
+        protected override async void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
+        {
+            base.OnAttachedToVisualTree(e);
+            var compositor = ElementComposition.GetElementVisual(this)?.Compositor;
+            if (compositor == null || await compositor.TryGetCompositionGpuInterop() == null)
+                Failed?.Invoke("no OpenGL context (compositor has no GPU interop)");
         }
 
         protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
@@ -260,13 +301,132 @@ namespace NorviLia.Player
             if (_program != 0) gl.DeleteProgram(_program);
             if (_texY != 0) gl.DeleteTexture(_texY);
             if (_texUV != 0) gl.DeleteTexture(_texUV);
-            _program = _texY = _texUV = 0;
+            if (_vao != 0) gl.DeleteVertexArray(_vao);
+            _program = _texY = _texUV = _vao = 0;
             // Zeroing the stored size forces texture storage to be reallocated after the context
             // is recreated.
             _texW = _texH = 0;
             _glOk = false;
         }
 
-        protected override void OnOpenGlRender(GlInterface gl, int fb) { } // TEMP
+        protected override void OnOpenGlInit(GlInterface gl)
+        {
+            _rendererName = gl.GetString(GL_RENDERER) ?? "";
+            _pixelStorei = gl.GetProcAddress("glPixelStorei");
+            _texSubImage2D = gl.GetProcAddress("glTexSubImage2D");
+            _uniform4f = gl.GetProcAddress("glUniform4f");
+            _uniform1i = gl.GetProcAddress("glUniform1i");
+
+            // GLES 3 on EGL/ANGLE, desktop GL on GLX/WGL/macOS; gl_VertexID and texture() need
+            // GLSL 1.30+, and core profiles (3.2+) want 1.50.
+            var header = GlVersion.Type == GlProfileType.OpenGLES ? "#version 300 es\nprecision mediump float;\n"
+                : GlVersion.Major * 10 + GlVersion.Minor >= 32 ? "#version 150\n" : "#version 130\n";
+            int vs = gl.CreateShader(GL_VERTEX_SHADER), fs = gl.CreateShader(GL_FRAGMENT_SHADER);
+            var err = gl.CompileShaderAndGetError(vs, header + VertexSrc)
+                      ?? gl.CompileShaderAndGetError(fs, header + FragmentSrc);
+            if (err == null)
+            {
+                _program = gl.CreateProgram();
+                gl.AttachShader(_program, vs);
+                gl.AttachShader(_program, fs);
+                err = gl.LinkProgramAndGetError(_program);
+            }
+            gl.DeleteShader(vs);
+            gl.DeleteShader(fs);
+            if (err != null)
+            {
+                if (Debug) Console.Error.WriteLine("[gl] " + err);
+                Failed?.Invoke("GL shader: " + err);
+                return;
+            }
+            _uRect = gl.GetUniformLocationString(_program, "uRect");
+            _uTexY = gl.GetUniformLocationString(_program, "uTexY");
+            _uTexUV = gl.GetUniformLocationString(_program, "uTexUV");
+            _texY = NewTexture(gl);
+            _texUV = NewTexture(gl);
+            // Core profiles refuse to draw without a bound vertex array, even an empty one.
+            _vao = gl.GenVertexArray();
+            _glOk = true;
+        }
+
+        static int NewTexture(GlInterface gl)
+        {
+            int t = gl.GenTexture();
+            gl.BindTexture(GL_TEXTURE_2D, t);
+            gl.TexParameteri(GL_TEXTURE_2D, GL_TEXTURE_MIN_FILTER, GL_LINEAR);
+            gl.TexParameteri(GL_TEXTURE_2D, GL_TEXTURE_MAG_FILTER, GL_LINEAR);
+            gl.TexParameteri(GL_TEXTURE_2D, GL_TEXTURE_WRAP_S, GL_CLAMP_TO_EDGE);
+            gl.TexParameteri(GL_TEXTURE_2D, GL_TEXTURE_WRAP_T, GL_CLAMP_TO_EDGE);
+            return t;
+        }
+
+        // UI thread (Avalonia calls this from its composition update).
+        protected override unsafe void OnOpenGlRender(GlInterface gl, int fb)
+        {
+            double scale = VisualRoot?.RenderScaling ?? 1;
+            gl.BindFramebuffer(GL_FRAMEBUFFER, fb);
+            gl.Viewport(0, 0, Math.Max(1, (int)(Bounds.Width * scale)), Math.Max(1, (int)(Bounds.Height * scale)));
+            gl.ClearColor(0, 0, 0, 1);
+            gl.Clear(GL_COLOR_BUFFER_BIT);
+            if (!_glOk)
+                return;
+
+            var pixelStorei = (delegate* unmanaged<int, int, void>)_pixelStorei;
+            var texSubImage2D = (delegate* unmanaged<int, int, int, int, int, int, int, int, nint, void>)_texSubImage2D;
+            uint visible;
+            lock (_gate)
+            {
+                if (!_hasFrame || _texW == 0 && !_frontReady)
+                    return;
+                visible = VideoGeometry.VisibleHeight(_w, _h);
+                if (_frontReady)
+                {
+                    int w = (int)_w, h = (int)visible, cw = (w + 1) / 2;
+                    if (_texW != _w || _texH != _h)
+                    {
+                        gl.BindTexture(GL_TEXTURE_2D, _texY);
+                        gl.TexImage2D(GL_TEXTURE_2D, 0, GL_R8, w, h, 0, GL_RED, GL_UNSIGNED_BYTE, IntPtr.Zero);
+                        gl.BindTexture(GL_TEXTURE_2D, _texUV);
+                        gl.TexImage2D(GL_TEXTURE_2D, 0, GL_RG8, cw, h / 2, 0, GL_RG, GL_UNSIGNED_BYTE, IntPtr.Zero);
+                        _texW = _w; _texH = _h;
+                    }
+                    // The finished buffer is the one VLC is not writing into.
+                    nint buf = (_writeIdx ^ 1) == 0 ? _buf0 : _buf1;
+                    nint uvPlane = buf + (nint)(_pitch * ((_h + 31) & ~31u));
+                    pixelStorei(GL_UNPACK_ALIGNMENT, 1);
+                    // Rows are _pitch bytes apart: _pitch R8 texels for Y, _pitch/2 RG8 texels for UV.
+                    pixelStorei(GL_UNPACK_ROW_LENGTH, (int)_pitch);
+                    gl.BindTexture(GL_TEXTURE_2D, _texY);
+                    texSubImage2D(GL_TEXTURE_2D, 0, 0, 0, w, h, GL_RED, GL_UNSIGNED_BYTE, buf);
+                    pixelStorei(GL_UNPACK_ROW_LENGTH, (int)_pitch / 2);
+                    gl.BindTexture(GL_TEXTURE_2D, _texUV);
+                    texSubImage2D(GL_TEXTURE_2D, 0, 0, 0, cw, h / 2, GL_RG, GL_UNSIGNED_BYTE, uvPlane);
+                    pixelStorei(GL_UNPACK_ROW_LENGTH, 0);
+                    _frontReady = false;
+                    _newFrame = false;
+                    Stats.Rendered++;
+                }
+            }
+
+            // DestRect is in DIPs from the top-left; clip space runs -1..1 from the bottom-left.
+            var d = VideoGeometry.DestRect(Bounds.Size, new Size(_texW, visible), AspectMode);
+            double bw = Bounds.Width, bh = Bounds.Height;
+            gl.UseProgram(_program);
+            ((delegate* unmanaged<int, float, float, float, float, void>)_uniform4f)(_uRect,
+                (float)(d.X / bw * 2 - 1), (float)(1 - d.Y / bh * 2),
+                (float)(d.Right / bw * 2 - 1), (float)(1 - d.Bottom / bh * 2));
+            var uniform1i = (delegate* unmanaged<int, int, void>)_uniform1i;
+            uniform1i(_uTexY, 0);
+            uniform1i(_uTexUV, 1);
+            gl.ActiveTexture(GL_TEXTURE0);
+            gl.BindTexture(GL_TEXTURE_2D, _texY);
+            gl.ActiveTexture(GL_TEXTURE1);
+            gl.BindTexture(GL_TEXTURE_2D, _texUV);
+            gl.ActiveTexture(GL_TEXTURE0);
+            gl.BindVertexArray(_vao);
+            gl.DrawArrays(GL_TRIANGLE_STRIP, 0, 4);
+            gl.BindVertexArray(0);
+            Stats.Sample();
+        }
     }
 }

@@ -1,5 +1,7 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
@@ -95,6 +97,54 @@ public class WindowTests
         Assert.Equal("4321", Store.ParentalPin);
         Assert.Equal("4321", Prefs.GetString("alleto.pin"));
         Store.ParentalPin = "123456";
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void Check_screen_ignores_a_blank_server()
+    {
+        Store.Phase = Phase.Check;
+        var w = new MainWindow();
+        w.Show();
+        var check = Find<CheckView>(w)!;
+        check.FindControl<TextBox>("HostBox")!.Text = "  ";
+        Click(check.FindControl<Button>("ConnectBtn")!);
+        Assert.False(Store.Connecting);
+        Assert.Null(Store.ConnectError);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Full_player_comes_up_for_a_movie_not_a_live_channel_and_goes_away_on_exit()
+    {
+        var w = new MainWindow();
+        w.Show();
+        // The check screen's start-up status call would otherwise replace the playlist set here.
+        await StandIn.Until(() => Store.StatusLoaded);
+        Store.Playlist = new Playlist("http://127.0.0.1:1", "u", "p");
+        await Store.PlayAsync(new MediaItem { Kind = MediaKind.Live, Id = "4", Name = "Channel" });
+        Assert.Null(Find<PlayerScreen>(w));
+        await Store.PlayAsync(new MediaItem { Kind = MediaKind.Movie, Id = "5", Name = "Clip", ContainerExt = "mkv" });
+        Assert.NotNull(Find<PlayerScreen>(w));
+        Store.ExitPlayer();
+        Assert.Null(Find<PlayerScreen>(w));
+        Store.Playlist = null;
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void Window_keys_switch_full_screen_and_the_stats()
+    {
+        var w = new MainWindow();
+        w.Show();
+        w.KeyPress(Key.F11, RawInputModifiers.None, PhysicalKey.F11, null);
+        Assert.Equal(WindowState.FullScreen, w.WindowState);
+        w.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        Assert.Equal(WindowState.Normal, w.WindowState);
+        var stats = Store.ShowStats;
+        w.KeyPress(Key.I, RawInputModifiers.None, PhysicalKey.I, "i");
+        Assert.Equal(!stats, Store.ShowStats);
+        Store.ShowStats = stats;
         w.Close();
     }
 }
