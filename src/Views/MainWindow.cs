@@ -27,7 +27,8 @@ public class MainWindow : Window
         if (Application.Current?.FindResource("UiFont") is Avalonia.Media.FontFamily font) FontFamily = font;
         Icon = new WindowIcon(new Bitmap(AssetLoader.Open(new Uri("avares://ALLETO/Assets/icon_256.png"))));
         Content = View;
-        KeyDown += OnKey;
+        // Tunnelled, so arrow keys reach the player before focus navigation takes them.
+        AddHandler(KeyDownEvent, OnKey, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         Closing += (_, _) => View.Shutdown();
     }
 
