@@ -1,4 +1,3 @@
-using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -38,7 +37,7 @@ public class VideoSurfaceTests
     {
         VideoSurfaceHost.ConfiguredRenderer = VideoRenderer.Software;
         // Drop the in-memory prefs so the value must come back from prefs.json.
-        typeof(Prefs).GetField("_root", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
+        PrefsTests.Reload();
         Assert.Equal(VideoRenderer.Software, VideoSurfaceHost.ConfiguredRenderer);
     }
 
