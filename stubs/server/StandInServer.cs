@@ -32,7 +32,7 @@ public static class StandInServer
             {
                 mac_registered = reg,
                 is_trial = reg ? 0 : 1,
-                expire_date = reg ? dev.At.AddDays(data.TrialDays).ToString("yyyy-MM-dd") : "",
+                expire_date = reg ? dev.At.AddDays(data.TrialDays).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : "",
                 urls = reg ? [dev.Url] : Array.Empty<string>(),
                 languages = data.Languages.Select(l => new { code = l.Code, name = l.Name, words = l.Words }),
             });
@@ -126,7 +126,7 @@ public static class StandInServer
                         server_info = new
                         {
                             url = r.Host.Host, port = (r.Host.Port ?? (r.IsHttps ? 443 : 80)).ToString(), server_protocol = r.Scheme,
-                            timezone = "UTC", timestamp_now = now.ToUnixTimeSeconds(), time_now = now.ToString("yyyy-MM-dd HH:mm:ss"),
+                            timezone = "UTC", timestamp_now = now.ToUnixTimeSeconds(), time_now = now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
                         },
                     });
                 case "get_live_categories": return Cats(data.LiveCategories);
@@ -229,7 +229,7 @@ public static class StandInServer
     {
         var title = c.Guide[(int)((x.K + c.Id) % c.Guide.Length)];
         string B64(string s) => Convert.ToBase64String(Encoding.UTF8.GetBytes(s));
-        string T(long u) => DateTimeOffset.FromUnixTimeSeconds(u).ToString("yyyy-MM-dd HH:mm:ss");
+        string T(long u) => DateTimeOffset.FromUnixTimeSeconds(u).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
         return new
         {
             id = x.K.ToString(), epg_id = c.Id.ToString(), title = B64(title), lang = "en", start = T(x.Start), end = T(x.End),

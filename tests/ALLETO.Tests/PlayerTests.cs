@@ -25,7 +25,7 @@ public class PlayerTests
     /// <summary>8 s 320x240 mkv with audio tracks eng/deu and one subtitle track.</summary>
     static Uri MakeClip()
     {
-        var dir = Directory.CreateTempSubdirectory("alleto-clip").FullName;
+        var dir = Directory.CreateDirectory(Path.Combine(TestApp.ConfigDir, "clip")).FullName;
         File.WriteAllText(Path.Combine(dir, "s.srt"), "1\n00:00:00,500 --> 00:00:07,000\nHello\n");
         var clip = Path.Combine(dir, "c.mkv");
         var ff = Process.Start(new ProcessStartInfo("ffmpeg",

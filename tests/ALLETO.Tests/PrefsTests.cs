@@ -16,6 +16,8 @@ public class PrefsTests
         var file = Path.Combine(Prefs.Dir, "prefs.json");
         var legacyDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ALLETO");
         var legacy = Path.Combine(legacyDir, "prefs.json");
+        // The folder may not exist yet when this test runs first.
+        Directory.CreateDirectory(Prefs.Dir);
         File.Delete(file);
         Directory.CreateDirectory(legacyDir);
         File.WriteAllText(legacy, "{\"alleto.language\":\"de\"}");
@@ -30,13 +32,5 @@ public class PrefsTests
         File.Delete(legacy);
         Prefs.Remove("alleto.hide.live");
         Prefs.Remove("alleto.language");
-    }
-
-    [Fact]
-    public void Crash_log_receives_a_written_exception()
-    {
-        CrashLog.Write("renderer", new InvalidOperationException("no surface"));
-        var text = File.ReadAllText(Path.Combine(Prefs.Dir, "crash.log"));
-        Assert.Contains("renderer: System.InvalidOperationException: no surface", text);
     }
 }

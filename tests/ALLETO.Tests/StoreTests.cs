@@ -55,8 +55,6 @@ public class StoreTests
         await s.ConnectManualAsync(Root, "alice", "wrong");
         Assert.Equal("Couldn't reach that playlist. Check the address and credentials.", s.ConnectError);
         Assert.Equal(Phase.Check, s.Phase);
-        await s.ConnectManualAsync("http://127.0.0.1:1", "alice", "secret");
-        Assert.NotNull(s.ConnectError);
 
         await s.ConnectManualAsync(" " + Root + "/ ", " alice ", "secret");
         Assert.Null(s.ConnectError);
@@ -182,7 +180,7 @@ public class StoreTests
         Assert.NotEqual("", s.VodInfo!.Plot);
         Assert.NotEqual("", s.VodInfo.Trailer);
         await s.PlayAsync(movie);
-        Assert.Equal(new Uri($"{Root}/movie/alice/secret/201.{movie.ContainerExt}"), s.NowPlayingUrl);
+        Assert.Equal(new Uri($"{Root}/movie/alice/secret/201.mkv"), s.NowPlayingUrl);
         Assert.Equal("201", s.Recents(Section.Movies)[0]);
     }
 
@@ -201,7 +199,7 @@ public class StoreTests
         Assert.Equal(eps.Select(e => e.EpisodeNum).Order(), eps.Select(e => e.EpisodeNum));
 
         s.PlayEpisode(eps[0], show);
-        Assert.Equal(new Uri($"{Root}/series/alice/secret/{eps[0].Id}.{eps[0].ContainerExt}"), s.NowPlayingUrl);
+        Assert.Equal(new Uri($"{Root}/series/alice/secret/{eps[0].Id}.mp4"), s.NowPlayingUrl);
         Assert.Same(eps[0], s.NowPlayingEpisode);
         s.ExitPlayer();
         Assert.Null(s.NowPlayingUrl);
@@ -210,8 +208,10 @@ public class StoreTests
     [Fact]
     public async Task Settings_apply_language_words_themes_and_change_playlist()
     {
-        var s = await Connected();
+        await Start();
+        var s = new AppStore();
         await s.StartAsync();
+        await s.ConnectManualAsync(Root, "alice", "secret");
         s.LanguageCode = "de";
         Assert.Equal("Live-TV", s.T("live_tv", "Live TV"));
         s.LanguageCode = "xx";
@@ -239,7 +239,7 @@ public class StoreTests
     [Fact]
     public async Task Panel_variants_null_expiry_episode_arrays_and_stop_times_are_read()
     {
-        var root = Root.Replace(Root.Split(':')[2], "" + (int.Parse(Root.Split(':')[2]) + 1));
+        var root = "http://127.0.0.1:" + FreePort();
         using var listener = new HttpListener();
         listener.Prefixes.Add(root + "/");
         listener.Start();

@@ -26,6 +26,8 @@ public static class TestApp
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(ConfigDir, "local"));
         // Endpoints reads the service root once, so it is pointed at the stand-in's port up front.
         Environment.SetEnvironmentVariable("ALLETO_SERVICE", StandIn.Root);
+        // The config folder also holds the test clips; it goes when the run ends.
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(ConfigDir, true);
     }
 
     public static AppBuilder BuildAvaloniaApp()

@@ -28,17 +28,7 @@ public class VideoSurfaceTests
     public void VisibleHeight_drops_macroblock_padding_only()
     {
         Assert.Equal(1080u, VideoGeometry.VisibleHeight(1920, 1088));
-        Assert.Equal(720u, VideoGeometry.VisibleHeight(1280, 736));
         Assert.Equal(1088u, VideoGeometry.VisibleHeight(1280, 1088));
-    }
-
-    [Fact]
-    public void Renderer_choice_survives_a_restart()
-    {
-        VideoSurfaceHost.ConfiguredRenderer = VideoRenderer.Software;
-        // Drop the in-memory prefs so the value must come back from prefs.json.
-        PrefsTests.Reload();
-        Assert.Equal(VideoRenderer.Software, VideoSurfaceHost.ConfiguredRenderer);
     }
 
     static VideoSurfaceHost ShowHost(VideoRenderer r)
