@@ -31,8 +31,9 @@ public class ContentView : UserControl
     public PlayerScreen? Player { get; private set; }
     public SectionView Section => _section ??= new SectionView();
 
-    /// <summary>The full player while it is shown, else the live player of the section view.</summary>
-    public IKeyForwardTarget? KeyTarget => Player != null ? Player : Store.Phase == Phase.Section ? Section : null;
+    /// <summary>The full player while it is shown, else the section view while its live TV plays.</summary>
+    public IKeyForwardTarget? KeyTarget => Player != null ? Player
+        : Store.Phase == Phase.Section && Store.Section == Services.Section.Live && Store.NowPlaying is { Kind: MediaKind.Live } ? Section : null;
 
     public ContentView()
     {
@@ -125,6 +126,9 @@ public class ContentView : UserControl
         Store.PinChallenge = null;
         action();
     }
+
+    /// <summary>Tells the section view, if one was made, that the window's full screen changed.</summary>
+    public void OnWindowFullscreenChanged(bool full) => _section?.OnWindowFullscreenChanged(full);
 
     /// <summary>Stops both players as the window closes.</summary>
     public void Shutdown()

@@ -65,7 +65,7 @@ namespace NorviLia.Player
         readonly LibVLCSharp.Shared.MediaPlayer.LibVLCVideoUnlockCb _unlockCb;
         readonly LibVLCSharp.Shared.MediaPlayer.LibVLCVideoDisplayCb _displayCb;
 
-        // GL state, created on the render thread.
+        // GL state, created on the UI thread (OnOpenGlInit).
         int _program, _texY, _texUV, _vao;
         int _uRect, _uTexY, _uTexUV;
         bool _glOk;

@@ -297,9 +297,12 @@ public sealed class AppStore : ObservableObject
             }
 
             // The first real category is preferred over Favorites and Recent; if only the two
-            // pseudo categories exist, Favorites is chosen. Setting it triggers LoadItemsAsync.
-            SelectedCategory = Categories.FirstOrDefault(c => c.Id != PseudoCategory.Favorites.Id && c.Id != PseudoCategory.Recent.Id)
-                               ?? Categories.FirstOrDefault();
+            // pseudo categories exist, Favorites is chosen. Setting it triggers LoadItemsAsync;
+            // a category equal to the one already selected is no change, so it loads here.
+            var first = Categories.FirstOrDefault(c => c.Id != PseudoCategory.Favorites.Id && c.Id != PseudoCategory.Recent.Id)
+                        ?? Categories.FirstOrDefault();
+            if (Equals(first, SelectedCategory)) _ = LoadItemsAsync();
+            else SelectedCategory = first;
         }
         finally { LoadingCategories = false; }
     }

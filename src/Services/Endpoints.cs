@@ -1,7 +1,7 @@
 namespace NorviLia.Services;
 
 /// <summary>
-/// Fixed service addresses and the demo account credentials sent when the demo is chosen.
+/// The service addresses under one service root, and the demo account credentials sent when the demo is chosen.
 /// </summary>
 public static class Endpoints
 {

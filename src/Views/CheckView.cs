@@ -52,7 +52,12 @@ public partial class CheckView : UserControl
     private void OnPay(object? s, RoutedEventArgs e) => Store.OpenActivate();
     private async void OnAgain(object? s, RoutedEventArgs e) { Spinner.IsVisible = true; await Store.StartAsync(); Refresh(); }
 
-    private async void OnDemo(object? s, RoutedEventArgs e) => await Store.ConnectDemoAsync();
+    private async void OnDemo(object? s, RoutedEventArgs e)
+    {
+        await Store.ConnectDemoAsync();
+        // ConnectError sits in the manual panel, so a failed demo opens it to show the error.
+        if (Store.ConnectError != null && !Manual.IsVisible) OnToggleManual(s, e);
+    }
 
     private void OnToggleManual(object? s, RoutedEventArgs e)
     {

@@ -35,7 +35,7 @@ public class MainWindow : Window
     public void ToggleFullscreen()
     {
         WindowState = WindowState == WindowState.FullScreen ? WindowState.Normal : WindowState.FullScreen;
-        View.Section.OnWindowFullscreenChanged(WindowState == WindowState.FullScreen);
+        View.OnWindowFullscreenChanged(WindowState == WindowState.FullScreen);
     }
 
     private void OnKey(object? s, KeyEventArgs e)

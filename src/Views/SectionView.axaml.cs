@@ -317,7 +317,11 @@ public partial class SectionView : UserControl, IKeyForwardTarget
         => (TopLevel.GetTopLevel(this) as MainWindow)?.ToggleFullscreen();
 
     private void OnVideoDoubleTap(object? s, Avalonia.Input.TappedEventArgs e)
-        => (TopLevel.GetTopLevel(this) as MainWindow)?.ToggleFullscreen(); 
+    {
+        // Handled, so a double-tap on the overlay inside VideoHost does not toggle again there.
+        e.Handled = true;
+        (TopLevel.GetTopLevel(this) as MainWindow)?.ToggleFullscreen();
+    }
 
     private void OnChannelSearchChanged(string text)
     {

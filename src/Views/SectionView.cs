@@ -91,8 +91,9 @@ public partial class SectionView : UserControl
         VideoHost.Children.Remove(ChannelInfo);
         LiveVideo.Overlay.Children.Add(ChannelInfo);
         LiveVideo.Overlay.Children.Add(StatsBox);
-        // Both the native surface overlay and the host listen, because the native video swallows
-        // pointer events that would otherwise reach VideoHost.
+        // Both the overlay and the host listen: with Native the overlay sits in a window of its
+        // own and VLC's window swallows pointer events that would otherwise reach VideoHost.
+        // Elsewhere the overlay sits inside VideoHost, and OnVideoDoubleTap marks the tap handled.
         LiveVideo.Overlay.PointerMoved += (_, _) => { if (_liveFull) ShowChannelInfo(); };
         LiveVideo.Overlay.DoubleTapped += OnVideoDoubleTap;
         // The overlay must start hidden; the timer is stopped so HideChannelInfo cannot fire

@@ -114,6 +114,27 @@ public class StoreTests
     }
 
     [Fact]
+    public async Task Live_opened_again_or_after_the_demo_loads_its_first_category_in_the_live_order_and_plays()
+    {
+        var s = await Connected();
+        await s.OpenSectionAsync(Section.Live);
+        await Until(() => s.NowPlaying?.Id == "101");
+        s.GoHome();
+        s.LiveSortIndex = 1;
+        await s.OpenSectionAsync(Section.Live);
+        await Until(() => s.NowPlaying?.Id == "103");
+        Assert.Equal(new[] { "103", "102", "101" }, s.Items.Select(i => i.Id));
+        s.LiveSortIndex = 0;
+
+        s.GoHome();
+        s.ChangePlaylist();
+        await s.ConnectDemoAsync();
+        await s.OpenSectionAsync(Section.Live);
+        await Until(() => s.NowPlaying?.Id == "101");
+        Assert.Equal(new Uri($"{Endpoints.DemoHost}/live/demo/demo/101.ts"), s.NowPlayingUrl);
+    }
+
+    [Fact]
     public async Task Catch_up_lists_the_archive_window_plays_by_timeshift_url_and_returns_to_live()
     {
         var s = await Connected();

@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -130,6 +131,59 @@ public class WindowTests
         Assert.Null(Find<PlayerScreen>(w));
         Store.Playlist = null;
         w.Close();
+    }
+
+    /// <summary>The window on a section of alice's playlist, as the check and home screens lead there.</summary>
+    private static async Task<(MainWindow, SectionView)> ShowSection(Section section)
+    {
+        await StandIn.Start();
+        Store.Phase = Phase.Check;
+        var w = new MainWindow();
+        w.Show();
+        await StandIn.Until(() => Store.StatusLoaded);
+        await Store.ConnectManualAsync(StandIn.Root, "alice", "secret");
+        await Store.OpenSectionAsync(section);
+        await StandIn.Until(() => Store.Items.Count > 0);
+        Dispatcher.UIThread.RunJobs();
+        return (w, Find<SectionView>(w)!);
+    }
+
+    private static void Leave(MainWindow w)
+    {
+        Store.GoHome();
+        Store.Phase = Phase.Check;
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task In_movies_Down_reaches_the_category_list()
+    {
+        var (w, view) = await ShowSection(Section.Movies);
+        var list = view.FindControl<ListBox>("CategoryList")!;
+        var index = list.SelectedIndex;
+        list.ContainerFromIndex(index)!.Focus();
+        w.KeyPress(Key.Down, RawInputModifiers.None, PhysicalKey.ArrowDown, null);
+        Assert.Equal(index + 1, list.SelectedIndex);
+        await StandIn.Until(() => Store.SelectedCategory == Store.Categories[index + 1]);
+        Leave(w);
+    }
+
+    [AvaloniaFact]
+    public async Task A_double_click_on_the_live_video_goes_full_screen()
+    {
+        var (w, view) = await ShowSection(Section.Live);
+        await StandIn.Until(() => Store.NowPlaying != null);
+        Dispatcher.UIThread.RunJobs();
+        var video = view.FindControl<Control>("LiveVideo")!;
+        var centre = video.TranslatePoint(new Point(video.Bounds.Width / 2, video.Bounds.Height / 2), w)!.Value;
+        for (int i = 0; i < 2; i++)
+        {
+            w.MouseDown(centre, MouseButton.Left);
+            w.MouseUp(centre, MouseButton.Left);
+        }
+        Assert.Equal(WindowState.FullScreen, w.WindowState);
+        w.WindowState = WindowState.Normal;
+        Leave(w);
     }
 
     [AvaloniaFact]
