@@ -16,9 +16,20 @@ using Xunit;
 namespace ALLETO.Tests;
 
 /// <summary>The window as the program joins it: screens by phase, the PIN overlay, settings.</summary>
-public class WindowTests
+public class WindowTests : IDisposable
 {
     private static AppStore Store => App.Store;
+
+    /// <summary>
+    /// Runs after each test, passed or failed, while its headless session still stands. The views
+    /// of every window the tests made stay subscribed to the shared store and play what it plays,
+    /// so stopping the store's playback stops them all, closed windows included.
+    /// </summary>
+    public void Dispose()
+    {
+        Store.Stop();
+        Dispatcher.UIThread.RunJobs();
+    }
 
     private static T? Find<T>(Control root) where T : Control => root.GetLogicalDescendants().OfType<T>().FirstOrDefault();
 
@@ -176,10 +187,15 @@ public class WindowTests
         Dispatcher.UIThread.RunJobs();
         var video = view.FindControl<Control>("LiveVideo")!;
         var centre = video.TranslatePoint(new Point(video.Bounds.Width / 2, video.Bounds.Height / 2), w)!.Value;
-        for (int i = 0; i < 2; i++)
+        // The headless mouse counts clicks by wall-clock time, which a loaded machine stretches
+        // past the double-click interval; these presses carry their click count themselves.
+        var target = (Interactive)w.InputHitTest(centre)!;
+        var mouse = new Pointer(Pointer.GetNextFreeId(), PointerType.Mouse, true);
+        var left = new PointerPointProperties(RawInputModifiers.LeftMouseButton, PointerUpdateKind.LeftButtonPressed);
+        for (int clicks = 1; clicks <= 2; clicks++)
         {
-            w.MouseDown(centre, MouseButton.Left);
-            w.MouseUp(centre, MouseButton.Left);
+            target.RaiseEvent(new PointerPressedEventArgs(target, mouse, w, centre, 0, left, KeyModifiers.None, clicks));
+            target.RaiseEvent(new PointerReleasedEventArgs(target, mouse, w, centre, 0, PointerPointProperties.None, KeyModifiers.None, MouseButton.Left));
         }
         Assert.Equal(WindowState.FullScreen, w.WindowState);
         w.WindowState = WindowState.Normal;
