@@ -213,8 +213,9 @@ public partial class SectionView : UserControl
         _liveFull = full;
         CategoryPane.IsVisible = !full;
         CategoryDivider.IsVisible = !full;
-        LiveMiddle.IsVisible = !full;
-        LiveDivider.IsVisible = !full;
+        // The channel list and its divider come back only in the Live section.
+        LiveMiddle.IsVisible = !full && Store.Section == Section.Live;
+        LiveDivider.IsVisible = !full && Store.Section == Section.Live;
         // Collapsing the category column and divider to zero width lets the video take the full
         // window; 220 and 1 restore the windowed sizes.
         Browse.ColumnDefinitions[0].Width = full ? new GridLength(0) : new GridLength(220);

@@ -25,18 +25,24 @@ public partial class SettingsWindow : Window
         InitializeComponent();
         BuildRoot();
         // Rebuilds the root rows whenever a value shown as row detail changes (theme name, live
-        // sort title, language), so the list stays current even while a subpage is open. This
-        // handler is never removed, so Store keeps a reference to this window for as long as Store
-        // lives.
-        Store.PropertyChanged += (_, e) =>
+        // sort title, language), so the list stays current even while a subpage is open. A theme
+        // page still waiting for the theme list is drawn again once the list arrives. The handler
+        // is removed when the window closes, so Store does not keep closed windows.
+        System.ComponentModel.PropertyChangedEventHandler onChange = (_, e) =>
         {
             if (e.PropertyName is nameof(AppStore.ThemeIndex) or nameof(AppStore.Themes)
                 or nameof(AppStore.LiveSortIndex) or nameof(AppStore.LanguageCode))
                 BuildRoot();
+            if (e.PropertyName == nameof(AppStore.Themes) && _themesLoading != null && Page.Content == _themesLoading)
+                Open(PageTitle.Text ?? "", ThemePage());
         };
+        Store.PropertyChanged += onChange;
+        Closed += (_, _) => Store.PropertyChanged -= onChange;
     }
 
     private AppStore Store => App.Store;
+    // The loading view the theme page last showed, while the theme list was still empty.
+    private Control? _themesLoading;
     private static readonly (string code, string name)[] Langs = new[]
     {
         ("en", "English"),  ("hr", "Hrvatski"), ("de", "Deutsch"),     ("fr", "Français"),
@@ -385,14 +391,13 @@ public partial class SettingsWindow : Window
     private Control ThemePage()
     {
         // Shows a loading view while the theme list is still empty. The Themes change handler in
-        // the constructor rebuilds the root only, so this page stays on "Loading…" until it is
-        // opened again.
+        // the constructor draws the page again when the list arrives.
         if (Store.Themes.Count == 0)
         {
             var loading = new StackPanel { Spacing = 10, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
             loading.Children.Add(new ProgressBar { Classes = { "spinner" } });
             loading.Children.Add(new TextBlock { Text = "Loading themes…", Classes = { "dim" } });
-            return loading;
+            return _themesLoading = loading;
         }
         var wrap = new WrapPanel { Margin = new Avalonia.Thickness(20), ItemWidth = 232 };
         for (int i = 0; i < Store.Themes.Count; i++)

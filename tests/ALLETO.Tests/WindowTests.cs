@@ -180,7 +180,7 @@ public class WindowTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task A_double_click_on_the_live_video_goes_full_screen()
+    public async Task A_double_click_on_the_live_video_goes_full_screen_and_a_grid_section_leaves_it()
     {
         var (w, view) = await ShowSection(Section.Live);
         await StandIn.Until(() => Store.NowPlaying != null);
@@ -198,6 +198,10 @@ public class WindowTests : IDisposable
             target.RaiseEvent(new PointerReleasedEventArgs(target, mouse, w, centre, 0, PointerPointProperties.None, KeyModifiers.None, MouseButton.Left));
         }
         Assert.Equal(WindowState.FullScreen, w.WindowState);
+        // A grid section leaves the live full screen without bringing back the live-only panes.
+        await Store.OpenSectionAsync(Section.Movies);
+        Assert.False(view.FindControl<Control>("LiveMiddle")!.IsVisible);
+        Assert.False(view.FindControl<Control>("LiveDivider")!.IsVisible);
         w.WindowState = WindowState.Normal;
         Leave(w);
     }
