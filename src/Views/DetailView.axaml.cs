@@ -141,14 +141,13 @@ public partial class DetailView : UserControl
         SeasonsTitle.IsVisible = !empty;
 
         SeasonChips.Children.Clear();
-        foreach (var se in Store.Seasons)
+        foreach (var season in Store.Seasons)
         {
             var chip = new Border { Classes = { "chip" } };
             // The "on" class gives the selected season the amber chip style.
-            if (Store.SelectedSeason?.Id == se.Id) chip.Classes.Add("on");
-            chip.Child = new TextBlock { Text = se.Name, FontSize = 13 };
+            if (Store.SelectedSeason?.Id == season.Id) chip.Classes.Add("on");
+            chip.Child = new TextBlock { Text = season.Name, FontSize = 13 };
             var btn = new Button { Content = chip, Classes = { "plain" } };
-            var season = se;
             btn.Click += (_, _) => Store.SelectedSeason = season;
             SeasonChips.Children.Add(btn);
         }
@@ -156,9 +155,8 @@ public partial class DetailView : UserControl
         EpisodeGrid.Children.Clear();
         foreach (var ep in Store.SeasonEpisodes)
         {
-            var e = ep;
             var card = Cards.EpisodeCard(ep, Store.NowPlayingEpisode?.Id == ep.Id,
-                () => Store.PlayEpisode(e, _item));
+                () => Store.PlayEpisode(ep, _item));
             card.Margin = new Thickness(0, 0, 12, 12);
             EpisodeGrid.Children.Add(card);
         }

@@ -520,16 +520,13 @@ public partial class PlayerScreen : UserControl, IKeyForwardTarget
                 },
             };
             var btn = new Button { Content = tile, Classes = { "plain" } };
-            // The episode is copied to its own variable so each button keeps the episode it was
-            // built for.
-            var targetEpisode = ep;
             btn.Click += (_, _) =>
             {
                 // The parent is read when the button is clicked, not when the strip is built, so a
                 // stale strip does nothing once the parent item has gone.
                 if (Store.NowPlaying is not { } parent)
                     return;
-                Store.PlayEpisode(targetEpisode, parent);
+                Store.PlayEpisode(ep, parent);
             };
             _strip.Children.Add(btn);
         }

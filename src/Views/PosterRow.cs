@@ -38,8 +38,7 @@ public class PosterRow : UserControl
         _row.Children.Clear();
         foreach (var item in items)
         {
-            var it = item;
-            _row.Children.Add(Cards.Poster(it, () => _ = App.Store.OpenDetailAsync(it)));
+            _row.Children.Add(Cards.Poster(item, () => _ = App.Store.OpenDetailAsync(item)));
         }
         _spinner.IsVisible = loading && items.Count == 0;
         _empty.IsVisible = !loading && items.Count == 0;

@@ -49,7 +49,7 @@ public partial class SectionView : UserControl, IKeyForwardTarget
         // restore as a user pick, which would call PlayAsync again.
         _syncing = true;
         ChannelList.ItemsSource = items
-            .Select((item, i) => (Avalonia.Controls.Control)ChannelRow(item, item.Num > 0 ? item.Num : i + 1, favs.Contains(item.Id)))
+            .Select((item, i) => ChannelRow(item, item.Num > 0 ? item.Num : i + 1, favs.Contains(item.Id)))
             .ToList();
         _syncing = false;
         // Replacing ItemsSource drops the selection, so the playing channel is reselected
@@ -90,8 +90,7 @@ public partial class SectionView : UserControl, IKeyForwardTarget
             grid.Children.Add(star);
         }
 
-        var border = new Border { Child = grid, Tag = item, Background = Brushes.Transparent };
-        return border;
+        return new Border { Child = grid, Tag = item, Background = Brushes.Transparent };
     }
 
     private void SyncChannelSelection()
@@ -390,9 +389,7 @@ public partial class SectionView : UserControl, IKeyForwardTarget
             }
             var button = new Button { Content = chip };
             button.Classes.Add("plain");
-            // Each handler gets its own copy of the loop value.
-            var d = day;
-            button.Click += (_, _) => Store.SelectedCatchupDay = d;
+            button.Click += (_, _) => Store.SelectedCatchupDay = day;
             DayChips.Children.Add(button);
         }
 
@@ -414,9 +411,7 @@ public partial class SectionView : UserControl, IKeyForwardTarget
             var row = new Button { Content = box };
             row.Classes.Add("plain");
             row.HorizontalAlignment = HorizontalAlignment.Stretch;
-            // Each handler gets its own copy of the loop value.
-            var program = p;
-            row.Click += (_, _) => Store.PlayCatchup(program);
+            row.Click += (_, _) => Store.PlayCatchup(p);
             CatchupRows.Children.Add(row);
         }
 
@@ -474,9 +469,8 @@ public partial class SectionView : UserControl, IKeyForwardTarget
         {
             return;
         }
-        var view = GridScroller;
         // The next page loads when the viewport comes within 400 px of the bottom of the content.
-        if (view.Offset.Y + view.Viewport.Height >= view.Extent.Height - 400)
+        if (GridScroller.Offset.Y + GridScroller.Viewport.Height >= GridScroller.Extent.Height - 400)
         {
             AppendGrid();
         }

@@ -58,37 +58,36 @@ public partial class SettingsWindow : Window
     private void BuildRoot()
     {
         RootRows.Children.Clear();
-        var s = Store;
-        RootRows.Children.Add(Row("mdi-shield-lock-outline", s.T("parent_control", "Parental Control"), null, () =>
-            Open(s.T("parent_control", "Parental Control"), ParentalPage())));
-        RootRows.Children.Add(Row("mdi-eye-off-outline", s.T("hide_live_category", "Hide Live Categories"), null, () =>
-            Open(s.T("hide_live_category", "Hide Live Categories"), HidePage(Section.Live))));
-        RootRows.Children.Add(Row("mdi-eye-off-outline", s.T("hide_vod_category", "Hide Movie Categories"), null, () =>
-            Open(s.T("hide_vod_category", "Hide Movie Categories"), HidePage(Section.Movies))));
-        RootRows.Children.Add(Row("mdi-eye-off-outline", s.T("hide_series_category", "Hide TV Show Categories"), null, () =>
-            Open(s.T("hide_series_category", "Hide TV Show Categories"), HidePage(Section.Series))));
-        RootRows.Children.Add(Row("mdi-account-circle-outline", s.T("user_account", "Account"), null, () =>
-            Open(s.T("user_account", "Account"), AccountPage())));
-        RootRows.Children.Add(Row("mdi-brush-outline", s.T("change_theme", "Change Theme"), Store.CurrentThemeName, () =>
-            Open(s.T("change_theme", "Change Theme"), ThemePage())));
+        RootRows.Children.Add(Row("mdi-shield-lock-outline", Store.T("parent_control", "Parental Control"), null, () =>
+            Open(Store.T("parent_control", "Parental Control"), ParentalPage())));
+        RootRows.Children.Add(Row("mdi-eye-off-outline", Store.T("hide_live_category", "Hide Live Categories"), null, () =>
+            Open(Store.T("hide_live_category", "Hide Live Categories"), HidePage(Section.Live))));
+        RootRows.Children.Add(Row("mdi-eye-off-outline", Store.T("hide_vod_category", "Hide Movie Categories"), null, () =>
+            Open(Store.T("hide_vod_category", "Hide Movie Categories"), HidePage(Section.Movies))));
+        RootRows.Children.Add(Row("mdi-eye-off-outline", Store.T("hide_series_category", "Hide TV Show Categories"), null, () =>
+            Open(Store.T("hide_series_category", "Hide TV Show Categories"), HidePage(Section.Series))));
+        RootRows.Children.Add(Row("mdi-account-circle-outline", Store.T("user_account", "Account"), null, () =>
+            Open(Store.T("user_account", "Account"), AccountPage())));
+        RootRows.Children.Add(Row("mdi-brush-outline", Store.T("change_theme", "Change Theme"), Store.CurrentThemeName, () =>
+            Open(Store.T("change_theme", "Change Theme"), ThemePage())));
         // Closes the window before awaiting the refresh. The refresh therefore runs with no
         // settings window on screen, and nothing after the await touches this window.
-        RootRows.Children.Add(Row("mdi-refresh", s.T("refresh_playlist", "Refresh Playlist"), null, async () =>
+        RootRows.Children.Add(Row("mdi-refresh", Store.T("refresh_playlist", "Refresh Playlist"), null, async () =>
         {
             Close();
             await Store.RefreshAsync();
         }));
-        RootRows.Children.Add(Row("mdi-swap-vertical", s.T("live_sort", "Live Sort"), Store.LiveSortTitle, () =>
-            Open(s.T("live_sort", "Live Sort"), LiveSortPage())));
+        RootRows.Children.Add(Row("mdi-swap-vertical", Store.T("live_sort", "Live Sort"), Store.LiveSortTitle, () =>
+            Open(Store.T("live_sort", "Live Sort"), LiveSortPage())));
         // The playlist is switched first and the window closes afterwards, which is the reverse of
         // the refresh row.
-        RootRows.Children.Add(Row("mdi-playlist-play", s.T("change_playlist", "Change Playlist"), null, () =>
+        RootRows.Children.Add(Row("mdi-playlist-play", Store.T("change_playlist", "Change Playlist"), null, () =>
         {
             Store.ChangePlaylist();
             Close();
         }));
-        RootRows.Children.Add(Row("mdi-web", s.T("change_language", "Change Language"), Store.LanguageUpper, () =>
-            Open(s.T("change_language", "Change Language"), LanguagePage())));
+        RootRows.Children.Add(Row("mdi-web", Store.T("change_language", "Change Language"), Store.LanguageUpper, () =>
+            Open(Store.T("change_language", "Change Language"), LanguagePage())));
         // This title is a fixed English string and is not passed through Store.T, so it stays the
         // same in every language.
         RootRows.Children.Add(Row("mdi-monitor-screenshot", "Video Renderer", RendererLabel(NorviLia.Player.VideoSurfaceHost.ConfiguredRenderer), () =>
@@ -181,8 +180,7 @@ public partial class SettingsWindow : Window
         if (mono) v.Classes.Add("mono");
         Grid.SetColumn(v, 1);
         grid.Children.Add(v);
-        var b = new Border { Classes = { "opt" }, Child = grid };
-        return b;
+        return new Border { Classes = { "opt" }, Child = grid };
     }
 
     private Control ParentalPage()
@@ -221,8 +219,7 @@ public partial class SettingsWindow : Window
 
     private static TextBox Secure()
     {
-        var t = new TextBox { Classes = { "alleto", "panel" }, PasswordChar = '•', Width = 220, HorizontalAlignment = HorizontalAlignment.Left };
-        return t;
+        return new TextBox { Classes = { "alleto", "panel" }, PasswordChar = '•', Width = 220, HorizontalAlignment = HorizontalAlignment.Left };
     }
     private static StackPanel Field(string label, Control input)
     {
@@ -290,12 +287,11 @@ public partial class SettingsWindow : Window
         });
         foreach (var r in new[] { NorviLia.Player.VideoRenderer.Native, NorviLia.Player.VideoRenderer.OpenGl, NorviLia.Player.VideoRenderer.Software })
         {
-            var opt = r;
             stack.Children.Add(OptionRow(RendererLabel(r), NorviLia.Player.VideoSurfaceHost.ConfiguredRenderer == r, () =>
             {
                 // Only the stored setting changes here. Per the page text, the new renderer takes
                 // effect after a restart.
-                NorviLia.Player.VideoSurfaceHost.ConfiguredRenderer = opt;
+                NorviLia.Player.VideoSurfaceHost.ConfiguredRenderer = r;
                 Open("Video Renderer", RendererPage());
             }));
         }
@@ -307,10 +303,9 @@ public partial class SettingsWindow : Window
         var stack = new StackPanel { Spacing = 6, Margin = new Avalonia.Thickness(20) };
         foreach (var (code, name) in Langs)
         {
-            var c = code;
             stack.Children.Add(OptionRow(name, Store.LanguageCode == code, () =>
             {
-                Store.LanguageCode = c;
+                Store.LanguageCode = code;
                 Open("Language", LanguagePage());
             }));
         }
@@ -369,12 +364,11 @@ public partial class SettingsWindow : Window
             // leaves only the knob.
             ts.OnContent = null; ts.OffContent = null;
             ts.HorizontalAlignment = HorizontalAlignment.Right;
-            var cat = c;
             ts.IsCheckedChanged += (_, _) =>
             {
                 // Adding or removing an Id twice is harmless if the set ignores duplicates. This
                 // relies on HiddenCategoryIds returning a set-like collection.
-                if (ts.IsChecked == true) hidden.Remove(cat.Id); else hidden.Add(cat.Id);
+                if (ts.IsChecked == true) hidden.Remove(c.Id); else hidden.Add(c.Id);
                 Store.SetHidden(hidden, section);
             };
             toggles.Add((c, ts));
