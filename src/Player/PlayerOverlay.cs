@@ -9,15 +9,15 @@ namespace NorviLia.Player;
 // around and under it.
 public sealed class PlayerOverlay : Panel
 {
-    readonly PlayerController _c;
+    readonly PlayerController _controller;
     readonly TextBlock _loadingText = new() { Foreground = Brushes.White, FontSize = 13, HorizontalAlignment = HorizontalAlignment.Center };
     readonly StackPanel _loading, _error;
 
     public string LoadingText { get => _loadingText.Text ?? ""; set => _loadingText.Text = value; }
 
-    public PlayerOverlay(PlayerController c, string errorTitle, string? errorText)
+    public PlayerOverlay(PlayerController controller, string errorTitle, string? errorText)
     {
-        _c = c;
+        _controller = controller;
         IsHitTestVisible = false;
         _loading = new StackPanel
         {
@@ -42,7 +42,7 @@ public sealed class PlayerOverlay : Panel
             _error.Children.Add(new TextBlock { Text = errorText, Foreground = Brushes.White, Opacity = 0.7, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center });
         Children.Add(_loading);
         Children.Add(_error);
-        _c.PropertyChanged += (_, e) =>
+        _controller.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName is nameof(PlayerController.IsLoading) or nameof(PlayerController.HasFailed))
                 Update();
@@ -52,7 +52,7 @@ public sealed class PlayerOverlay : Panel
 
     void Update()
     {
-        _loading.IsVisible = _c.IsLoading && !_c.HasFailed;
-        _error.IsVisible = _c.HasFailed;
+        _loading.IsVisible = _controller.IsLoading && !_controller.HasFailed;
+        _error.IsVisible = _controller.HasFailed;
     }
 }

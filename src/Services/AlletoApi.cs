@@ -103,8 +103,8 @@ public static class AlletoApi
         var url = p.LoginUrl();
         if (url is null) return null;
         var j = await GetJsonAsync(url.ToString());
-        if (j is not { ValueKind: JsonValueKind.Object } xr
-            || !xr.TryGetProperty("user_info", out var ui) || ui.ValueKind != JsonValueKind.Object) return null;
+        if (j is not { ValueKind: JsonValueKind.Object } root
+            || !root.TryGetProperty("user_info", out var ui) || ui.ValueKind != JsonValueKind.Object) return null;
         var exp = Str(ui, "exp_date");
         // "exp_date" may arrive as JSON null (Str gives "") or as the literal text "null"; both
         // mean unlimited and map to 0, while unparsable text maps to null like a network failure.
@@ -231,10 +231,10 @@ public static class AlletoApi
     public static async Task<SeriesInfo> SeriesInfoAsync(Playlist p, string seriesId)
     {
         var url = p.PlayerApiUrl("get_series_info", new Dictionary<string, string> { ["series_id"] = seriesId });
-        var z = new SeriesInfo("", new List<Season>(), new List<Episode>());
-        if (url is null) return z;
+        var empty = new SeriesInfo("", new List<Season>(), new List<Episode>());
+        if (url is null) return empty;
         var j = await GetJsonAsync(url.ToString());
-        if (j is not { ValueKind: JsonValueKind.Object } root) return z;
+        if (j is not { ValueKind: JsonValueKind.Object } root) return empty;
 
         var trailer = root.TryGetProperty("info", out var info) && info.ValueKind == JsonValueKind.Object
             ? Str(info, "youtube_trailer") : "";

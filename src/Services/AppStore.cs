@@ -208,14 +208,14 @@ public sealed class AppStore : ObservableObject
         Registered = st.Registered;
         IsTrial = st.IsTrial;
         ExpireDate = st.ExpireDate;
-        Playlist s = st.Playlist;
+        var playlist = st.Playlist;
         var saved = Prefs.GetDict(SavedKey);
         // A manually saved playlist takes precedence over the one the server reports for the
         // device; all three keys are needed.
         if (saved != null && saved.TryGetValue("host", out var h)
             && saved.TryGetValue("user", out var u) && saved.TryGetValue("pass", out var pw))
-            s = Playlist.Manual(h, u, pw);
-        Playlist = s;
+            playlist = Playlist.Manual(h, u, pw);
+        Playlist = playlist;
         Languages = st.Languages;
         StatusLoaded = true;
 

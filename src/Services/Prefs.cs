@@ -19,10 +19,10 @@ namespace NorviLia.Services
             {
                 // ApplicationData can come back empty on some platforms; the fallback puts the
                 // folder under ~/.config instead.
-                var id = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
-                if (string.IsNullOrEmpty(id))
-                    id = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), ".config");
-                return System.IO.Path.Combine(id, "ALLETO");
+                var appData = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
+                if (string.IsNullOrEmpty(appData))
+                    appData = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), ".config");
+                return System.IO.Path.Combine(appData, "ALLETO");
             }
         }
         static string File => System.IO.Path.Combine(Dir, "prefs.json");

@@ -17,7 +17,7 @@ using Projektanker.Icons.Avalonia;
 /// </summary>
 public partial class PlayerScreen : UserControl, IKeyForwardTarget
 {
-    private readonly PlayerController _c = new();
+    private readonly PlayerController _controller = new();
     private Uri? _url;
     private string _title = "";
     private double _catchupBaseSec;
@@ -106,7 +106,7 @@ public partial class PlayerScreen : UserControl, IKeyForwardTarget
             BorderThickness = new(1),
         };
         InitializeComponent();
-        _overlay = new PlayerOverlay(_c, "Couldn't play this stream",
+        _overlay = new PlayerOverlay(_controller, "Couldn't play this stream",
             "The provider may be offline or this title isn't available.");
         _statsBox = new Border
         {
@@ -144,18 +144,18 @@ public partial class PlayerScreen : UserControl, IKeyForwardTarget
         };
 
         _stripScroller.Content = _strip;
-        var slider = new Grid
+        var sliderRow = new Grid
         {
             ColumnDefinitions = new("Auto,*,Auto"),
             ColumnSpacing = 10,
             Children = { _time },
         };
         Grid.SetColumn(_slider, 1);
-        slider.Children.Add(_slider);
+        sliderRow.Children.Add(_slider);
         Grid.SetColumn(_length, 2);
-        slider.Children.Add(_length);
+        sliderRow.Children.Add(_length);
         // Track drags so playback ticks don't fight the thumb mid-scrub.
-        _slider.AddHandler(PointerPressedEvent, (_, _) => { _sliderDragging = true; _c.IsSeeking = true; },
+        _slider.AddHandler(PointerPressedEvent, (_, _) => { _sliderDragging = true; _controller.IsSeeking = true; },
             RoutingStrategies.Tunnel, false);
         _slider.AddHandler(PointerReleasedEvent, (_, _) =>
         {
@@ -164,13 +164,13 @@ public partial class PlayerScreen : UserControl, IKeyForwardTarget
             if (_sliderDragging)
             {
                 _sliderDragging = false;
-                _c.IsSeeking = false;
+                _controller.IsSeeking = false;
                 CommitSeek();
             }
         }, RoutingStrategies.Tunnel, false);
 
         var backBtn = IconButton(_backIcon, () => Skip(-1));
-        var play = IconButton(_playIcon, () => _c.TogglePlay());
+        var play = IconButton(_playIcon, () => _controller.TogglePlay());
         var fwd = IconButton(_fwdIcon, () => Skip(1));
         var audio = PickerButton("mdi-waveform", "Audio", AudioOptions);
         var subs = PickerButton("mdi-closed-caption-outline", "Subtitles", SubtitleOptions);
@@ -206,7 +206,7 @@ public partial class PlayerScreen : UserControl, IKeyForwardTarget
             Child = new StackPanel
             {
                 Spacing = 10,
-                Children = { _stripScroller, slider, buttons },
+                Children = { _stripScroller, sliderRow, buttons },
             },
         };
 
@@ -244,7 +244,7 @@ public partial class PlayerScreen : UserControl, IKeyForwardTarget
             if (_statsBox.IsVisible)
             {
                 Video.SampleStats();
-                _statsText.Text = $"{Video.Stats}  hw={_c.Player.EnableHardwareDecoding}";
+                _statsText.Text = $"{Video.Stats}  hw={_controller.Player.EnableHardwareDecoding}";
             }
         });
 
@@ -253,17 +253,17 @@ public partial class PlayerScreen : UserControl, IKeyForwardTarget
         // This is a tunnel handler, so the countdown restarts even when a child button handles the
         // press itself.
         _root.AddHandler(PointerPressedEvent, (_, _) => RestartHide(), RoutingStrategies.Tunnel, false);
-        Video.Attach(_c.Player);
-        Video.FrameArrived += _c.OnFrame;
+        Video.Attach(_controller.Player);
+        Video.FrameArrived += _controller.OnFrame;
         Video.Overlay.Children.Add(_root);
-        _c.PropertyChanged += OnPlayerChanged;
+        _controller.PropertyChanged += OnPlayerChanged;
         Store.PropertyChanged += OnStoreChanged;
         _hide = new DispatcherTimer(TimeSpan.FromSeconds(4), DispatcherPriority.Background, (_, _) =>
         {
             // The chrome auto-hides only while it is shown, playback is running, no picker is open
             // and the pointer is away from both bars. Any one of these keeps it up for another 4 s
             // cycle.
-            if (_chrome && _c.IsPlaying && !_picker.IsVisible
+            if (_chrome && _controller.IsPlaying && !_picker.IsVisible
                 && !_bottom.IsPointerOver && !_top.IsPointerOver)
                 ToggleChrome();
         });
@@ -362,22 +362,22 @@ public partial class PlayerScreen : UserControl, IKeyForwardTarget
 
     private List<PickerOption> AudioOptions()
     {
-        var tracks = _c.AudioTracks;
+        var tracks = _controller.AudioTracks;
         if (tracks.Count == 0)
             return new() { new("No audio tracks", false, null) };
-        var cur = _c.Player.AudioTrack;
-        return tracks.Select(t => new PickerOption(t.Name, t.Id == cur, () => _c.SelectAudio(t.Id))).ToList();
+        var cur = _controller.Player.AudioTrack;
+        return tracks.Select(t => new PickerOption(t.Name, t.Id == cur, () => _controller.SelectAudio(t.Id))).ToList();
     }
 
     private List<PickerOption> SubtitleOptions()
     {
-        var tracks = _c.SubtitleTracks;
+        var tracks = _controller.SubtitleTracks;
         // Tracks with negative ids alone count as having no subtitles, so a list holding only such
         // tracks shows a single placeholder row.
         if (tracks.All(t => t.Id < 0))
             return new() { new("No subtitles", false, null) };
-        var cur = _c.Player.Spu;
-        return tracks.Select(t => new PickerOption(t.Name, t.Id == cur, () => _c.SelectSubtitle(t.Id))).ToList();
+        var cur = _controller.Player.Spu;
+        return tracks.Select(t => new PickerOption(t.Name, t.Id == cur, () => _controller.SelectSubtitle(t.Id))).ToList();
     }
 
     private List<PickerOption> AspectOptions() =>
@@ -405,7 +405,7 @@ public partial class PlayerScreen : UserControl, IKeyForwardTarget
                 _catchupBaseSec = 0;
                 _slider.Value = 0;
             }
-            _c.Play(url, Store.IsCatchupPlayback);
+            _controller.Play(url, Store.IsCatchupPlayback);
         }
         if (!_chrome) ToggleChrome();
         RestartHide();
@@ -421,7 +421,7 @@ public partial class PlayerScreen : UserControl, IKeyForwardTarget
         Store.PropertyChanged -= OnStoreChanged;
         Video.Overlay.Children.Remove(_root);
         Video.Detach();
-        _c.Dispose();
+        _controller.Dispose();
     }
 
     private void OnStoreChanged(object? s, System.ComponentModel.PropertyChangedEventArgs e)
@@ -449,12 +449,12 @@ public partial class PlayerScreen : UserControl, IKeyForwardTarget
         switch (e.PropertyName)
         {
             case nameof(PlayerController.IsPlaying):
-                _playIcon.Value = _c.IsPlaying ? "mdi-pause" : "mdi-play";
-                if (!_c.IsPlaying && !_chrome) ToggleChrome();
+                _playIcon.Value = _controller.IsPlaying ? "mdi-pause" : "mdi-play";
+                if (!_controller.IsPlaying && !_chrome) ToggleChrome();
                 break;
             case nameof(PlayerController.Position):
                 // Catch-up slider tracks elapsed programme time; the time label still takes libVLC.
-                if (!_sliderDragging && !Store.IsCatchupPlayback) _slider.Value = _c.Position;
+                if (!_sliderDragging && !Store.IsCatchupPlayback) _slider.Value = _controller.Position;
                 UpdateTimeLabels();
                 break;
             case nameof(PlayerController.TimeText):
@@ -478,8 +478,8 @@ public partial class PlayerScreen : UserControl, IKeyForwardTarget
         }
         else
         {
-            _time.Text = _c.TimeText;
-            _length.Text = _c.LengthText;
+            _time.Text = _controller.TimeText;
+            _length.Text = _controller.LengthText;
         }
     }
 
@@ -575,9 +575,9 @@ public partial class PlayerScreen : UserControl, IKeyForwardTarget
     private int JumpStep => Store.IsCatchupPlayback ? 60 : 30;
 
     /// <summary>Position from programme start during catch-up.</summary>
-    private double CatchupElapsed => _catchupBaseSec + _c.TimeSec;
+    private double CatchupElapsed => _catchupBaseSec + _controller.TimeSec;
 
-    public void TogglePlay() => _c.TogglePlay();
+    public void TogglePlay() => _controller.TogglePlay();
 
     public void ForwardKey(KeyEventArgs e)
     {
@@ -592,7 +592,7 @@ public partial class PlayerScreen : UserControl, IKeyForwardTarget
         e.Handled = true;
     }
 
-    public void ToggleMute() => _c.ToggleMute();
+    public void ToggleMute() => _controller.ToggleMute();
 
     public void Skip(int direction)
     {
@@ -602,7 +602,7 @@ public partial class PlayerScreen : UserControl, IKeyForwardTarget
         if (Store.IsCatchupPlayback)
             CatchupSeek(CatchupElapsed + delta);
         else
-            _c.Jump(delta);
+            _controller.Jump(delta);
         RestartHide();
     }
 
@@ -611,7 +611,7 @@ public partial class PlayerScreen : UserControl, IKeyForwardTarget
         if (Store.IsCatchupPlayback)
             CatchupSeek(_slider.Value * Store.CatchupDurationSec);
         else
-            _c.Seek(_slider.Value);
+            _controller.Seek(_slider.Value);
     }
 
     /// <summary>Catch-up seeking: a fresh URL keyed on whole minutes, clamped to 0…duration-60.</summary>

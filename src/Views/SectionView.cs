@@ -334,7 +334,7 @@ public partial class SectionView : UserControl
         if (idx >= 0) CategoryList.ScrollIntoView(idx);
     }
 
-    private void OnCategorySelected(object? _, SelectionChangedEventArgs _e)
+    private void OnCategorySelected(object? sender, SelectionChangedEventArgs e)
     {
         // Ignores selection changes made by code (rebuild or sync), so only user clicks reach
         // Store.SelectCategory.

@@ -404,17 +404,17 @@ public partial class SettingsWindow : Window
             // preview image asynchronously over a Panel-coloured background.
             if (string.IsNullOrEmpty(t.Url))
             {
-                var face0 = new Panel { Background = Cards.Res("Ink") };
-                face0.Children.Add(new AlletoWordmark { Size = 23, VerticalAlignment = VerticalAlignment.Center });
-                face = face0;
+                var wordmarkFace = new Panel { Background = Cards.Res("Ink") };
+                wordmarkFace.Children.Add(new AlletoWordmark { Size = 23, VerticalAlignment = VerticalAlignment.Center });
+                face = wordmarkFace;
             }
             else
             {
                 var img = new Image { Stretch = Stretch.UniformToFill };
                 AsyncImageLoader.ImageLoader.SetSource(img, t.Url);
-                var face0 = new Panel { Background = Cards.Res("Panel") };
-                face0.Children.Add(img);
-                face = face0;
+                var imageFace = new Panel { Background = Cards.Res("Panel") };
+                imageFace.Children.Add(img);
+                face = imageFace;
             }
             var cardBorder = new Border { Classes = { "themecard" }, Height = 110, Child = face };
             if (on) cardBorder.Classes.Add("on");
