@@ -399,9 +399,15 @@ public sealed class AppStore : ObservableObject
     // ── detail ────────────────────────────────────────────────────────────
     public async Task OpenDetailAsync(MediaItem item)
     {
-        Section = item.Kind == MediaKind.Movie ? Section.Movies : Section.Series;
+        var section = item.Kind == MediaKind.Movie ? Section.Movies : Section.Series;
+        // Opened from outside its section, the section behind the detail loads as OpenSectionAsync
+        // loads it, alongside the detail.
+        var behind = Phase != Phase.Section || Section != section;
+        Section = section;
         Phase = Phase.Section;
         DetailItem = item; VodInfo = null; Seasons = new(); Episodes = new(); SelectedSeason = null;
+        if (behind) SearchText = "";
+        var categories = behind ? LoadCategoriesAsync() : Task.CompletedTask;
         var p = Playlist;
         if (p == null) return;
         LoadingDetail = true;
@@ -426,6 +432,7 @@ public sealed class AppStore : ObservableObject
             }
         }
         finally { LoadingDetail = false; }
+        await categories;
     }
 
     public void CloseDetail() => DetailItem = null;

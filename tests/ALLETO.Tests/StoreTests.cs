@@ -224,6 +224,11 @@ public class StoreTests
         Assert.Same(eps[0], s.NowPlayingEpisode);
         s.ExitPlayer();
         Assert.Null(s.NowPlayingUrl);
+
+        // Opened from home, the detail has the section's own categories and first titles behind it.
+        s.CloseDetail();
+        Assert.Equal(new[] { "Crime", "Sci-Fi", "Documentary" }, s.Categories.Skip(2).Select(c => c.Name));
+        await Until(() => s.Items.Select(i => i.Id).Order().SequenceEqual(new[] { "301", "302", "303", "304" }));
     }
 
     [Fact]
